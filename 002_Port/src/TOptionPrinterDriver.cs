@@ -13,9 +13,9 @@ using RepGestionBase.Metier;
 using ManagedReports.Elements;
 using CustomReports;
 using PdfSharp.Drawing;
-using piu_Ventes;
-using piu_GestionStock.Metier.Mouvement;
-using piu_GestionStock.Metier.Vente;
+using ralrifen_Ventes;
+using ralrifen_GestionStock.Metier.Mouvement;
+using ralrifen_GestionStock.Metier.Vente;
 using TemplateObjet;
 using TemplateObjet.ParamsControl;
 
@@ -121,7 +121,7 @@ namespace Port
 			bool ok = false;
 			CustomReportOptions options = new CustomReportOptions();
 
-			piu_Ventes.MetierDebit Vte = piu_Ventes.MetierDebit.LoadLigVte(ContexteMetier, no_ligvte.Value, true, true);
+			ralrifen_Ventes.MetierDebit Vte = ralrifen_Ventes.MetierDebit.LoadLigVte(ContexteMetier, no_ligvte.Value, true, true);
 
             // The template always receives "point" and "messagefid"; non-card sales get 0 and an
             // empty message so the fields exist either way.
@@ -154,7 +154,7 @@ namespace Port
 					XRect XPos = new XRect();
 					XPos.Height = 113;
 					XPos.Width = 80;
-					piu_Systeme.IMail.UMessage message = new piu_Systeme.IMail.UMessage();
+					ralrifen_Systeme.IMail.UMessage message = new ralrifen_Systeme.IMail.UMessage();
 
 					message.BigBody = ContexteMetier.UserParams.LocalComportement.OptionVente.ParamsMessageTicketPDF;
 
@@ -218,7 +218,7 @@ namespace Port
 					XRect XPos = new XRect();
 					XPos.Height = 113;
 					XPos.Width = 80;
-					piu_Systeme.IMail.UMessage message = new piu_Systeme.IMail.UMessage();
+					ralrifen_Systeme.IMail.UMessage message = new ralrifen_Systeme.IMail.UMessage();
 
 					message.BigBody = ContexteMetier.UserParams.LocalComportement.OptionVente.ParamsMessageTicketPDF;
 
@@ -249,7 +249,7 @@ namespace Port
 			}
 		}
         
-		public override void TicketService(ContexteMetier ContexteMetier, piu_GestionStock.Metier.Vente.MetierTicketService MetierTicketService, piu_Ventes.MetierDebit MetierDebit, string[] Message, DateTime? DatePrevisionnel, int CptPrint, long? code = null)
+		public override void TicketService(ContexteMetier ContexteMetier, ralrifen_GestionStock.Metier.Vente.MetierTicketService MetierTicketService, ralrifen_Ventes.MetierDebit MetierDebit, string[] Message, DateTime? DatePrevisionnel, int CptPrint, long? code = null)
 		{
 			// Without a sale line number there is no report key, so nothing is printed or sent.
 			if (MetierDebit.GetLigVteNoLigVte().HasValue)
@@ -277,7 +277,7 @@ namespace Port
 							XRect XPos = new XRect();
 							XPos.Height = 113;
 							XPos.Width = 80;
-							piu_Systeme.IMail.UMessage message = new piu_Systeme.IMail.UMessage();
+							ralrifen_Systeme.IMail.UMessage message = new ralrifen_Systeme.IMail.UMessage();
 
 							message.BigBody = ContexteMetier.UserParams.LocalComportement.OptionVente.ParamsMessageTicketPDF;
 							message.Subject = LoadResources.LoadPack.StringFormat(
@@ -385,7 +385,7 @@ namespace Port
 		/// Member fields are set only for card sales; code_client uses the first card code,
 		/// formatted as a barcode, and is left unset when the card has no codes.
 		/// </summary>
-		private void _InfoMembreToCustomReportOptions(piu_Ventes.MetierDebit Vte, ref CustomReportOptions Opts)
+		private void _InfoMembreToCustomReportOptions(ralrifen_Ventes.MetierDebit Vte, ref CustomReportOptions Opts)
 		{
 			if (Vte.IsCarte())
 			{
@@ -399,7 +399,7 @@ namespace Port
 		/// <summary>
 		/// ident, nom and prenom are set only when the card belongs to a member.
 		/// </summary>
-		private void _InfoMembre2ToCustomReportOptions(piu_Clients.MetierCarteClient Membre, ref CustomReportOptions Opts)
+		private void _InfoMembre2ToCustomReportOptions(ralrifen_Clients.MetierCarteClient Membre, ref CustomReportOptions Opts)
 		{
 			if (Membre.IsMembre())
 			{
@@ -473,7 +473,7 @@ namespace Port
                             XRect XPos = new XRect();
                             XPos.Height = 113;
                             XPos.Width = 80;
-                            piu_Systeme.IMail.UMessage message = new piu_Systeme.IMail.UMessage();
+                            ralrifen_Systeme.IMail.UMessage message = new ralrifen_Systeme.IMail.UMessage();
 
                             message.BigBody = ContexteMetier.UserParams.LocalComportement.OptionVente.ParamsMessageTicketPDF;
                             message.Subject = LoadResources.LoadPack.StringFormat(

@@ -1,0 +1,8 @@
+namespace RepCommon.Constantes
+{
+    /// <summary>Priorité d'une instruction envoyée au réplicateur.</summary>
+    public enum RepPriorities
+    {
+        rpHaute
+    }
+}
