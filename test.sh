@@ -34,4 +34,13 @@ psql -q -h 127.0.0.1 -p "$PGPORT" -U postgres -c "CREATE DATABASE gestion_test" 
 psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p "$PGPORT" -U postgres -f "$ROOT/sql/schema.sql" gestion_test
 export GESTION_TEST_DB="Host=127.0.0.1;Port=$PGPORT;Username=postgres;Database=gestion_test"
 
+# Le stand-in de la boutique (stubs/PrestaShop) sur 127.0.0.1, avec son dossier de données
+SHOP_PORT=${SHOP_PORT:-58090}
+mkdir -p "$WORK/shop"
+mono "$ROOT/stubs/PrestaShop/bin/Release/net48/PrestaShopStub.exe" "$SHOP_PORT" cle-de-test "$WORK/shop" > "$WORK/shop.log" 2>&1 &
+PIDS+=($!)
+export GESTION_TEST_SHOP="http://127.0.0.1:$SHOP_PORT/" GESTION_TEST_SHOP_KEY=cle-de-test GESTION_TEST_SHOP_DATA="$WORK/shop"
+
+# (impression et e-mail : file CUPS et serveur SMTP locaux, ajoutés par la partie 002)
+
 dotnet test "$ROOT/tests/Tests.csproj" -c Release --no-build -nologo

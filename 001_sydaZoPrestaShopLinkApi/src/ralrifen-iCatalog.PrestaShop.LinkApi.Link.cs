@@ -335,7 +335,10 @@ namespace sydaZo.PrestaShop.LinkApi
                         {
                             _StatsSent += processStream.Length;
                             processStream.Seek(0, SeekOrigin.Begin);
-                            task = webClient.PutAsync(_ModuleURL + webServiceName, new StreamContent(new NonClosingStream(processStream)), ctx.ProgressTraitment.CreateCancelToken());
+                            var content = new StreamContent(new NonClosingStream(processStream));
+                            if (contentType != null)
+                                content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+                            task = webClient.PutAsync(_ModuleURL + webServiceName, content, ctx.ProgressTraitment.CreateCancelToken());
                         }
                         else
                             task = webClient.GetAsync(_ModuleURL + webServiceName, HttpCompletionOption.ResponseContentRead, ctx.ProgressTraitment.CreateCancelToken());

@@ -1,0 +1,7 @@
+namespace ralrifen_Ventes
+{
+    /// <summary>La facture d'une vente.</summary>
+    public class MetierFacture
+    {
+    }
+}
