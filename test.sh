@@ -41,6 +41,23 @@ mono "$ROOT/stubs/PrestaShop/bin/Release/net48/PrestaShopStub.exe" "$SHOP_PORT" 
 PIDS+=($!)
 export GESTION_TEST_SHOP="http://127.0.0.1:$SHOP_PORT/" GESTION_TEST_SHOP_KEY=cle-de-test GESTION_TEST_SHOP_DATA="$WORK/shop"
 
-# (impression et e-mail : file CUPS et serveur SMTP locaux, ajoutés par la partie 002)
+# Impression : la file CUPS « Ticket » (cups-pdf) fait de chaque travail un PDF dans $WORK/prn, que les tests
+# relisent avec pdftotext ; cupsd est démarré ici s'il ne tourne pas déjà (et arrêté à la fin dans ce cas).
+PRINTER=Ticket
+mkdir -p "$WORK/prn" && chmod 777 "$WORK/prn"
+if ! lpstat -r 2>/dev/null | grep -q "scheduler is running"; then
+    cupsd -f > "$WORK/cupsd.log" 2>&1 &
+    PIDS+=($!)
+    for _ in $(seq 50); do lpstat -r 2>/dev/null | grep -q "scheduler is running" && break; sleep 0.2; done
+fi
+printf 'Out %s\nAnonDirName %s\nLabel 2\nUserUMask 0000\n' "$WORK/prn" "$WORK/prn" > "/etc/cups/cups-pdf-$PRINTER.conf"
+lpadmin -p "$PRINTER" -E -v "cups-pdf:/$PRINTER" -m lsb/usr/cups-pdf/CUPS-PDF_noopt.ppd 2>/dev/null
 
-dotnet test "$ROOT/tests/Tests.csproj" -c Release --no-build -nologo
+# E-mail : le serveur SMTP local d'aiosmtpd (python3 de Debian), qui range chaque message reçu dans le Maildir $WORK/mail
+SMTP_PORT=${SMTP_PORT:-58025}
+/usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$SMTP_PORT" -c aiosmtpd.handlers.Mailbox "$WORK/mail" > "$WORK/smtp.log" 2>&1 &
+PIDS+=($!)
+for _ in $(seq 50); do (echo > "/dev/tcp/127.0.0.1/$SMTP_PORT") 2>/dev/null && break; sleep 0.2; done
+export GESTION_TEST_PRINTER="$PRINTER" GESTION_TEST_PRINTER_OUT="$WORK/prn" GESTION_TEST_SMTP_PORT="$SMTP_PORT" GESTION_TEST_MAILDIR="$WORK/mail"
+
+xvfb-run -a dotnet test "$ROOT/tests/Tests.csproj" -c Release --no-build -nologo

@@ -102,6 +102,21 @@ CREATE TABLE detvte (no_detvte bigserial PRIMARY KEY, no_ligvte bigint NOT NULL,
 CREATE TABLE modreg (no_modreg bigserial PRIMARY KEY, no_ligvte bigint NOT NULL, no_reglement bigint, no_bon bigint,
     rg numeric NOT NULL, transac_id text, date_dif date);
 CREATE TABLE service (no_service bigserial PRIMARY KEY, titre text NOT NULL DEFAULT '', texte_ticket text NOT NULL DEFAULT '');
+-- Saisies par codes-barres (type_saisie : valeur de TypeSaisie ; no_magasin_dest : arrivée d'un transfert) et leurs lignes ;
+-- lignes_saisiebarre donne les lignes telles que la caisse les imprime (modèle et taille selon les options, tri 1 : par code)
+CREATE TABLE saisiebarre (no_saisiebarre bigserial PRIMARY KEY, type_saisie integer NOT NULL, no_magasin bigint, no_magasin_dest bigint,
+    libelle text NOT NULL DEFAULT '', date_saisie timestamp without time zone NOT NULL DEFAULT (now() AT TIME ZONE 'utc'));
+CREATE TABLE detsaisiebarre (no_detsaisiebarre bigserial PRIMARY KEY, no_saisiebarre bigint NOT NULL, code text NOT NULL,
+    qte integer NOT NULL DEFAULT 1, prix numeric);
+CREATE FUNCTION lignes_saisiebarre(p_no bigint, avec_code boolean, avec_libelle boolean, crit integer, tri integer)
+RETURNS TABLE (code text, code_modele text, lib_modele text, taille text, qte integer, prix numeric) AS $$
+    SELECT d.code, CASE WHEN avec_code THEN mo.code_modele END, CASE WHEN avec_libelle THEN mo.libelle END,
+        CASE WHEN crit > 0 THEN t.libelle END, d.qte, d.prix
+    FROM detsaisiebarre d LEFT JOIN code c ON c.code = d.code LEFT JOIN critcode cc ON cc.no_code = c.no_code
+        LEFT JOIN critmod cm ON cm.no_critmod = cc.no_critmod LEFT JOIN modele mo ON mo.no_modele = cm.no_modele
+        LEFT JOIN libtaille t ON t.no_libtaille = cc.no_libtaille
+    WHERE d.no_saisiebarre = p_no ORDER BY CASE WHEN tri = 1 THEN d.code END, d.no_detsaisiebarre
+$$ LANGUAGE sql STABLE;
 
 -- Paramètres de l'utilisateur et journal d'audit fiscal
 CREATE TABLE parametre (cle text PRIMARY KEY, valeur text NOT NULL DEFAULT '');
