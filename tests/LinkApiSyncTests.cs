@@ -38,6 +38,27 @@ namespace Tests
         }
 
         [Fact]
+        public void UnTraitementAnnuleNeSeConnectePas()
+        {
+            using (var b = new Boutique())
+            {
+                b.Ctx.ProgressTraitment.Cancel();
+                Assert.ThrowsAny<OperationCanceledException>(() => b.Lien());
+            }
+        }
+
+        [Fact]
+        public void EnModeDebugLeDocumentPasseParUnFichierEtArriveEntier()
+        {
+            using (var b = new Boutique())
+            {
+                var sku = b.Produit("debug", 20m, new[] { "bleu" }, "S")[0].Sku;
+                b.Ctx.Logs.DebugMode = true;
+                Assert.NotNull(b.Synchro(b.Lien()).XPathSelectElement($"//product/articles/article[@sku='{sku}']"));
+            }
+        }
+
+        [Fact]
         public void SyncEnvoieCatalogueStocksPromotionsClientsEtBons()
         {
             using (var b = new Boutique())
