@@ -8,7 +8,6 @@ namespace Filters
     public class FilterComponent
     {
         public List<ContexteMetier> Connexions { get; private set; }
-        public ParametresUtilisateur Parametres { get; private set; }
         public DateTime DateDebut { get; private set; }
         public DateTime DateFin { get; private set; }
         public bool ToutesCaisses { get; private set; }
@@ -21,7 +20,7 @@ namespace Filters
         {
             return new FilterComponent()
             {
-                Connexions = connexions, Parametres = parametres, DateDebut = from.Date, DateFin = to.Date,
+                Connexions = connexions, DateDebut = from.Date, DateFin = to.Date,
                 ToutesCaisses = allTills, CaisseDebut = tillFrom, CaisseFin = tillTo, Magasins = shops ?? new List<string>()
             };
         }

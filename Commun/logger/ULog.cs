@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using RepGestionBase;
 
 namespace logger
@@ -13,7 +12,6 @@ namespace logger
         private int _Niveau;
 
         public bool DebugMode { get; set; }
-        public TextWriter Sortie { get; set; } = Console.Error;
         public NF525 NF525 { get; private set; }
 
         public ULog(ContexteMetier ctx)
@@ -25,7 +23,7 @@ namespace logger
         {
             var texte = args != null && args.Length > 0 ? string.Format(format, args) : format;
             lock (_Verrou)
-                Sortie.WriteLine("{0:HH:mm:ss} {1,-7} {2}{3}", DateTime.Now, niveau, new string(' ', _Niveau * 2), texte);
+                Console.Error.WriteLine("{0:HH:mm:ss} {1,-7} {2}{3}", DateTime.Now, niveau, new string(' ', _Niveau * 2), texte);
         }
 
         /// <summary>Ouvre une étape ; sa fin est marquée par Dispose.</summary>
