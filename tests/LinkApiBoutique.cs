@@ -180,13 +180,13 @@ namespace Tests
                 VALUES (@p0, @p1, 'anne', @p2, true, 14, 7, 1985, @p3) RETURNING no_membre", famille, nom, mail, quarantaine);
         }
 
-        /// <summary>Un bon d'achat du membre ; rend son code.</summary>
-        public string Bon(long noMembre, decimal montant)
+        /// <summary>Un bon d'achat du membre, d'un montant ou d'un pourcentage (0.15 : 15 %) ; rend son code.</summary>
+        public string Bon(long noMembre, decimal montant, decimal? pourcentage = null)
         {
             var code = $"BON{NoMagasin}-{noMembre}";
-            Ctx.SqlExecute(@"INSERT INTO bon (no_membre, no_monnaies, no_code, date_emis, date_validite, montant, libelle, type_bon)
-                VALUES (@p0, @p1, @p2, now(), now() + interval '1 year', @p3, 'Bon de bienvenue', 1)", noMembre,
-                Id("INSERT INTO monnaies (nom, symbole, code_int) VALUES ('Euro', '€', 'EUR') RETURNING no_monnaies"), Id("INSERT INTO code (code, type) VALUES (@p0, 2) RETURNING no_code", code), montant);
+            Ctx.SqlExecute(@"INSERT INTO bon (no_membre, no_monnaies, no_code, date_emis, date_validite, montant, pourcentage, libelle, type_bon)
+                VALUES (@p0, @p1, @p2, now(), now() + interval '1 year', @p3, @p4, 'Bon de bienvenue', 1)", noMembre,
+                Id("INSERT INTO monnaies (nom, symbole, code_int) VALUES ('Euro', '€', 'EUR') RETURNING no_monnaies"), Id("INSERT INTO code (code, type) VALUES (@p0, 2) RETURNING no_code", code), montant, pourcentage);
             return code;
         }
 

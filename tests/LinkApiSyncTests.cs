@@ -69,6 +69,7 @@ namespace Tests
                 b.Promo(a[0], 0.2m);
                 var mail = $"anne{b.NoSite}@example.org";
                 var bon = b.Bon(b.Client(mail, "Durand"), 10);
+                var remise = b.Bon(b.Client($"remise{b.NoSite}@example.org", "Remise"), 0, 0.15m);
                 b.Client($"parti{b.NoSite}@example.org", "Parti", quarantaine: 1);
 
                 var doc = b.Synchro(b.Lien());
@@ -86,6 +87,7 @@ namespace Tests
                 Assert.Equal("DURAND/Anne/1/1985-07-14", Valeur(doc, $"concat({client}/lastname, '/', {client}/firstname, '/', {client}/optin, '/', {client}/birthdate)"));
                 Assert.Equal("1", Valeur(doc, $"//customer[@mail='parti{b.NoSite}@example.org']/@deleted"));
                 Assert.Equal("10.00", Valeur(doc, $"//voucher[@ref='{bon}'][@for='{mail}']/amount"));
+                Assert.Equal("15.00", Valeur(doc, $"//voucher[@ref='{remise}']/percentage"));
             }
         }
 

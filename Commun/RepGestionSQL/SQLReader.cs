@@ -16,10 +16,11 @@ namespace RepGestionSQL
             return v is DBNull ? null : v;
         }
 
+        /// <summary>Le texte de la valeur ; celui d'un nombre est dans la culture courante, où ses appelants le relisent (Convert.ToDecimal).</summary>
         public static string GetString(this IDataReader r, string column)
         {
             var v = Valeur(r, column);
-            return v == null ? null : Convert.ToString(v, CultureInfo.InvariantCulture);
+            return v == null ? null : Convert.ToString(v, v is DateTime ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture);
         }
 
         public static bool GetBoolean(this IDataReader r, string column)
