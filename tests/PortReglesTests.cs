@@ -73,6 +73,15 @@ namespace Tests
         }
 
         [Fact]
+        public void TicketDeTest_SansVente_LesLignesFixes()
+        {
+            // Sur une base sans vente, la requête de clé du ticket de test ne rend rien : la clé est NULL, pas "".
+            var ctx = Base.Contexte();
+            var rendu = new CustomReports.CustomReport(ctx, "TICKET_CAISSE_DEFAUT").BuildAndRender(ctx, null, null, null, "SELECT no_ligvte FROM ligvte WHERE false");
+            Assert.Equal(new[] { new string('-', 40), new string('-', 40), "Merci de votre visite" }, rendu.Lignes);
+        }
+
+        [Fact]
         public void SaisiesParCodesBarres_UnModeleParNature()
         {
             var ctx = Base.Contexte();

@@ -23,7 +23,7 @@ namespace CustomReports
     /// {nom:format} donne la colonne de la ligne courante (celles des parties déjà imprimées restent connues) ou
     /// l'option ; une option string[] imprime la ligne une fois par élément ; une ligne dont tous les champs sont
     /// vides n'est pas imprimée ; « § » coupe la ligne. Chaque clé rend le modèle une fois ; une clé « SELECT … » est
-    /// d'abord exécutée et sa valeur devient la clé.
+    /// d'abord exécutée et sa valeur devient la clé (NULL quand elle ne rend rien).
     /// </summary>
     public class CustomReport
     {
@@ -75,7 +75,7 @@ namespace CustomReports
             foreach (var k in keys ?? new string[] { null })
             {
                 var cle = k != null && k.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase)
-                    ? Convert.ToString(ctx.SqlScalar(k), CultureInfo.InvariantCulture) : k;
+                    ? (ctx.SqlScalar(k) is object v ? Convert.ToString(v, CultureInfo.InvariantCulture) : null) : k;
                 var valeurs = new Dictionary<string, object>(options);
                 foreach (var partie in _Parties)
                 {
