@@ -63,10 +63,12 @@ namespace Tests
                 p.SetValue("ParamsBonscadeaux" + cle, cle + " " + m);
                 p.SetValue("ParamsBonscadeaux" + cle + "fin", cle + " fin " + m);
             }
-            p.SetValue("ParamsBonsMediaVenteSupport", "1"); // EditionMultiple
+            p.SetValue("ParamsBonscadeauxSupport", "1"); // EditionMultiple
             var no = Inserer(ctx, "INSERT INTO bon (type_bon, montant, flag) VALUES (2, 30, 1) RETURNING no_bon");
             Driver().PrintBon(ctx, MetierBon.Load(ctx, no), "1");
-            Assert.Contains("Montant : 30,00 €", Imprime("Titre fin " + m));
+            var texte = Imprime("Titre fin " + m);
+            foreach (var attendu in new[] { "Montant : 30,00 €", "Textdebut fin " + m, "TextFin fin " + m })
+                Assert.Contains(attendu, texte);
             foreach (var cle in new[] { "Titre", "Textdebut", "TextFin" })
                 Assert.Equal(cle + " " + m, p.GetString("ParamsBonscadeaux" + cle));
             Assert.Equal(1L, Convert.ToInt64(ctx.SqlScalar("SELECT n_impression FROM bon WHERE no_bon = @p0", no)));

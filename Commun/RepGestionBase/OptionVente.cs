@@ -20,18 +20,19 @@ namespace RepGestionBase
 
         /// <summary>
         /// Les textes d'impression d'un type de bon, lus sous les clés ParamsBons&lt;type&gt;Titre, …Textdebut,
-        /// …TextFin et …Support (type sans son préfixe tb, ex. ParamsBonsMediaAchatTitre).
+        /// …TextFin et …Support (type sans son préfixe tb, ex. ParamsBonsMediaAchatTitre) ; ceux du chèque cadeau
+        /// sous ParamsBonscadeauxTitre, …Textdebut, …TextFin et …Support.
         /// </summary>
         public TypeParametre.OptionsBon SelectParamBon(TypeBon type)
         {
-            var cle = "ParamsBons" + type.ToString().Substring(2);
+            var cle = type == TypeBon.tbMediaVente ? "ParamsBonscadeaux" : "ParamsBons" + type.ToString().Substring(2);
             int support;
             int.TryParse(_Parametres.GetString(cle + "Support"), out support);
             return new TypeParametre.OptionsBon()
             {
                 Titre = _Parametres.GetString(cle + "Titre"),
-                TextDebutTicket = _Parametres.GetString(cle + "Textdebut"),
-                TextFinTicket = _Parametres.GetString(cle + "TextFin"),
+                LireTextDebut = () => _Parametres.GetString(cle + "Textdebut"),
+                LireTextFin = () => _Parametres.GetString(cle + "TextFin"),
                 Support = (TypeParametre.OptionsBon.TSupport)support
             };
         }

@@ -13,9 +13,13 @@ namespace RepGestionBase
             }
 
             public string Titre = "";
-            public string TextDebutTicket = "";
-            public string TextFinTicket = "";
             public TSupport Support;
+
+            // Les textes sont lus sous leurs clés quand ils sont imprimés, pas quand le type est choisi : un bon cadeau
+            // y trouve ceux que PrintBon met en place le temps de son impression.
+            internal System.Func<string> LireTextDebut = () => "", LireTextFin = () => "";
+            public string TextDebutTicket { get { return LireTextDebut(); } }
+            public string TextFinTicket { get { return LireTextFin(); } }
         }
     }
 }
