@@ -29,23 +29,32 @@ namespace ralrifen_Systeme.IMail
             _PiecesJointes.Add(attachment);
         }
 
-        /// <summary>Envoie l'e-mail ; le nom d'expéditeur reçoit le nom du magasin (paramètre NomMagasin) à la place de {{mag}}. Lève une exception en cas d'échec.</summary>
+        /// <summary>
+        /// Envoie l'e-mail ; le nom d'expéditeur reçoit le nom du magasin (paramètre NomMagasin) à la place de {{mag}}. Lève une
+        /// exception en cas d'échec. Les pièces jointes à supprimer le sont, envoyées ou non.
+        /// </summary>
         public void Send(ContexteMetier ctx, string expediteurNom)
         {
-            var p = ctx.UserParams;
-            var nom = expediteurNom.Replace("{{mag}}", p.GetString("NomMagasin"));
-            using (var mail = new MailMessage() { From = new MailAddress(p.GetString("SmtpExpediteur"), nom), Subject = Subject, Body = BigBody ?? "" })
-            using (var smtp = new SmtpClient(p.GetString("SmtpServeur"), int.Parse(p.GetString("SmtpPort"), CultureInfo.InvariantCulture)))
+            try
             {
-                foreach (var d in _Destinataires)
-                    mail.To.Add(d);
-                foreach (var pj in _PiecesJointes)
-                    mail.Attachments.Add(new Attachment(pj.Chemin, Path.GetExtension(pj.Chemin) == ".pdf" ? "application/pdf" : "application/octet-stream") { Name = pj.Nom });
-                smtp.Send(mail);
+                var p = ctx.UserParams;
+                var nom = expediteurNom.Replace("{{mag}}", p.GetString("NomMagasin"));
+                using (var mail = new MailMessage() { From = new MailAddress(p.GetString("SmtpExpediteur"), nom), Subject = Subject, Body = BigBody ?? "" })
+                using (var smtp = new SmtpClient(p.GetString("SmtpServeur"), int.Parse(p.GetString("SmtpPort"), CultureInfo.InvariantCulture)))
+                {
+                    foreach (var d in _Destinataires)
+                        mail.To.Add(d);
+                    foreach (var pj in _PiecesJointes)
+                        mail.Attachments.Add(new Attachment(pj.Chemin, Path.GetExtension(pj.Chemin) == ".pdf" ? "application/pdf" : "application/octet-stream") { Name = pj.Nom });
+                    smtp.Send(mail);
+                }
             }
-            foreach (var pj in _PiecesJointes)
-                if (pj.Supprimer)
-                    File.Delete(pj.Chemin);
+            finally
+            {
+                foreach (var pj in _PiecesJointes)
+                    if (pj.Supprimer)
+                        File.Delete(pj.Chemin);
+            }
         }
     }
 }
