@@ -1,4 +1,4 @@
-// PrestaShopStub : stand-in for the shop's link module ("polarislink"), used for tests and tries
+// PrestaShopStub : stand-in for the shop's link module, used for tests and tries
 // only. The real shop is not available here; this small HTTP server answers the module's
 // controllers the way the client expects them.
 //
