@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Newtonsoft.Json.Linq;
@@ -45,6 +48,40 @@ namespace Tests
                 b.Ctx.ProgressTraitment.Cancel();
                 Assert.ThrowsAny<OperationCanceledException>(() => b.Lien());
             }
+        }
+
+        [Fact]
+        public void UneConnexionCoupeeEstReessayeeCinqFoisAuPlus()
+        {
+            // La deuxième connexion est celle de la première requête du lien après sa connexion (api_info).
+            using (var b = new Boutique(Relais(n => n == 2)))
+                Assert.NotNull(b.Lien().Informations);
+            using (var b = new Boutique(Relais(n => n >= 2)))
+                Assert.Contains("trop d'erreur", Assert.ThrowsAny<Exception>(() => b.Lien()).Message);
+        }
+
+        /// <summary>Un relais TCP vers le stand-in qui ferme sans rien transmettre les connexions coupées (numérotées à partir de 1) ; rend son adresse.</summary>
+        private static string Relais(Func<int, bool> coupee)
+        {
+            var ecoute = new TcpListener(IPAddress.Loopback, 0);
+            ecoute.Start();
+            var boutique = new Uri(Url);
+            new Thread(() =>
+            {
+                for (var n = 1; ; n++)
+                {
+                    var client = ecoute.AcceptTcpClient();
+                    if (coupee(n))
+                    {
+                        client.Close();
+                        continue;
+                    }
+                    var serveur = new TcpClient(boutique.Host, boutique.Port);
+                    client.GetStream().CopyToAsync(serveur.GetStream()).ContinueWith(t => serveur.Close());
+                    serveur.GetStream().CopyToAsync(client.GetStream()).ContinueWith(t => client.Close());
+                }
+            }) { IsBackground = true }.Start();
+            return $"http://127.0.0.1:{((IPEndPoint)ecoute.LocalEndpoint).Port}/";
         }
 
         [Fact]

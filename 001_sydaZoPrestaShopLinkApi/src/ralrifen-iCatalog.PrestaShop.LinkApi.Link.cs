@@ -139,7 +139,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                     {
                                         foreach (var location in response.Headers.GetValues("Location"))
                                         {
-                                            _ModuleURL = location;
+                                            _ModuleURL = new Uri(new Uri(_ModuleURL), location).AbsoluteUri;
                                         }
                                     }
                                     else
@@ -328,7 +328,6 @@ namespace sydaZo.PrestaShop.LinkApi
                     ctx.ProgressTraitment.CancelCheck();
                     try
                     {
-                        i--;
                         ctx.ProgressTraitment.CreateCancelToken();
                         Task<HttpResponseMessage> task;                        
                         if (processStream != null)
@@ -367,10 +366,10 @@ namespace sydaZo.PrestaShop.LinkApi
 
                         return taskResult.Result;
                     }
-                    catch (IOException e)
+                    catch (AggregateException e) when (e.InnerException is HttpRequestException)
                     {
                         ctx.ProgressTraitment.CancelCheck();
-                        if (i > 0)
+                        if (i + 1 < nbTries)
                         {
                             ctx.Logs.Warning(e, "erreur lors de l'envoi des informations au serveur, réessai");
                             ctx.ProgressTraitment.CancelableSleep(QueueIterationCount);
