@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Npgsql;
+using RepGestionBase;
+using sydaZo.PrestaShop;
+using sydaZo.PrestaShop.LinkApi;
 using Xunit;
 
 namespace Tests
@@ -74,6 +78,35 @@ namespace Tests
 
                 Assert.Equal("1|4", b.Texte("SELECT CONCAT_WS('|', COUNT(*), (SELECT stock FROM article WHERE no_article = @p1)) FROM ligvte WHERE tag = @p0",
                     $"prestashop:{b.NoSite}/{b.NoSite}", a.No));
+            }
+        }
+
+        [Fact]
+        public void UnClientEtUneCommandeEnEchecSontReprisALaSynchronisationSuivante()
+        {
+            using (var b = new Boutique())
+            {
+                var a = b.Produit("reprise", 20m, new[] { "bleu" }, "S")[0];
+                var mail = $"repris{b.NoSite}@example.org";
+                var fichier = b.Changement($"<changes><customer><lastname>Repris</lastname><mails><mail>{mail}</mail></mails></customer>{Commande(b.NoSite, "", Ligne(a.Sku, 1, "20.00"), "")}</changes>");
+                File.SetLastWriteTimeUtc(fichier, DateTime.UtcNow.AddSeconds(-2));   // plus ancien que la date des changements que rend la boutique
+                // La base est occupée : une autre transaction tient les tables des clients et des ventes, l'import n'attend qu'une seconde.
+                var cs = Environment.GetEnvironmentVariable("GESTION_TEST_DB");
+                using (var cn = new NpgsqlConnection(cs))
+                {
+                    cn.Open();
+                    using (cn.BeginTransaction())
+                    {
+                        new NpgsqlCommand("LOCK TABLE familleclient, ligvte IN EXCLUSIVE MODE", cn).ExecuteNonQuery();
+                        var occupe = new ContexteMetier(cs + ";Options=-c lock_timeout=1000");
+                        new LinkApi(occupe, PrestaShopWebSiteConfiguration.Load(occupe, b.NoSite)).Sync(occupe, syncCatalog: false, syncStock: false, syncClient: false);
+                    }
+                }
+
+                b.Importer();
+
+                Assert.Equal("1|1", b.Texte("SELECT CONCAT_WS('|', (SELECT COUNT(*) FROM membre WHERE mail = @p0), (SELECT COUNT(*) FROM ligvte WHERE tag = @p1))",
+                    mail, $"prestashop:{b.NoSite}/{b.NoSite}"));
             }
         }
 

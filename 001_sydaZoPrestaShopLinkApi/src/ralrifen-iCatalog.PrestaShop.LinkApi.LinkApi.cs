@@ -35,6 +35,8 @@ namespace sydaZo.PrestaShop.LinkApi
         public void ImportChanges( ContexteMetier ctx)
         {
             var importctx = GetSyncInfo( "changes");
+            var since = importctx.LM;
+            bool imported = true;
             using (ctx.Logs.Do("Téléchargement des modifications des clients et commandes depuis le {0}", importctx.LM))
             {
                 var response = SendToAPI( ctx, $"api_pullchanges&since={importctx.LM}");
@@ -67,11 +69,11 @@ namespace sydaZo.PrestaShop.LinkApi
                             switch (reader.Name)
                             {
                                 case "customer":
-                                    (new XmlSerializer(typeof( CustomerImport)).Deserialize( reader) as CustomerImport).Import( this, ctx);
+                                    imported &= (new XmlSerializer(typeof( CustomerImport)).Deserialize( reader) as CustomerImport).Import( this, ctx);
                                     nb++;
                                     continue;
                                 case "order":
-                                    (new XmlSerializer(typeof( OrderImport)).Deserialize( reader) as OrderImport).Import( this, ctx);
+                                    imported &= (new XmlSerializer(typeof( OrderImport)).Deserialize( reader) as OrderImport).Import( this, ctx);
                                     nb++;
                                     continue;
                                 default: 
@@ -85,6 +87,9 @@ namespace sydaZo.PrestaShop.LinkApi
                     }
                     
                 }
+                // Un client ou une commande en échec garde la date : la boutique les renvoie à la synchronisation suivante
+                if (!imported)
+                    importctx.LM = since;
                 if ( nb > 0)
                 {
                     SaveSyncInfos( ctx);
@@ -109,7 +114,7 @@ namespace sydaZo.PrestaShop.LinkApi
                 return 16384;
             }
 
-            public void Import(LinkApi lnkApi, ContexteMetier ctx)
+            public bool Import(LinkApi lnkApi, ContexteMetier ctx)
             {
                 string mail = "";
                 if (mails != null && mails.Length > 0)
@@ -177,9 +182,11 @@ namespace sydaZo.PrestaShop.LinkApi
                         } catch (Exception e)
                         {
                             ctx.Logs.Error(e, "Erreur lors de l'importation du client {0}", mail);
+                            return false;
                         }
                     }
                 }
+                return true;
             }
         }
 
@@ -220,10 +227,10 @@ namespace sydaZo.PrestaShop.LinkApi
             [XmlArrayItem(ElementName = "product")]
             public Detail[] details;
 
-            public void Import(LinkApi lnkApi, ContexteMetier ctx)
+            public bool Import(LinkApi lnkApi, ContexteMetier ctx)
             {
                 if (reference == null || details == null)
-                    return;
+                    return true;
                 var conf = lnkApi.Configuration;
                 using (ctx.Logs.Do("Importation de la commande #{0}", reference))
                 {
@@ -234,7 +241,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
 
                         if (MetierDebit.LoadTag(ctx, tag, true, true).Count > 0)
-                            return;
+                            return true;
 
                         // Vérifie que la vente n'existe pas déjà
                         DateTime dvalue = RepCommon.StringSQL.FromSQLDateTime( date);
@@ -262,7 +269,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                         okToImport = false;
                                                     });
                         if (!okToImport)
-                            return;
+                            return true;
                         ctx.Logs.NF525.Audit140_ImportationDonnees( tag, null);
 
                         // Recherche la journée sinon il la crée
@@ -429,8 +436,10 @@ namespace sydaZo.PrestaShop.LinkApi
                     } catch (Exception e)
                     {
                         ctx.Logs.Error(e, "Erreur lors de l'importation de la commande #{0}", reference);
+                        return false;
                     }
                 }
+                return true;
             }
 
             public class Detail
