@@ -69,6 +69,8 @@ namespace Tests
             var texte = Imprime("Titre fin " + m);
             foreach (var attendu in new[] { "Montant : 30,00 €", "Textdebut fin " + m, "TextFin fin " + m })
                 Assert.Contains(attendu, texte);
+            // Une impression qui échoue (imprimante « Aucune ») rend aussi les paramètres.
+            Assert.ThrowsAny<Exception>(() => new TOptionPrinterDriver().PrintBon(ctx, MetierBon.Load(ctx, no), "1"));
             foreach (var cle in new[] { "Titre", "Textdebut", "TextFin" })
                 Assert.Equal(cle + " " + m, p.GetString("ParamsBonscadeaux" + cle));
             Assert.Equal(1L, Convert.ToInt64(ctx.SqlScalar("SELECT n_impression FROM bon WHERE no_bon = @p0", no)));

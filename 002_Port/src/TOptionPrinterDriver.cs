@@ -435,8 +435,8 @@ namespace Port
 				string save3 = "";
 				// For gift vouchers the shared user parameters ParamsBonscadeauxTitre, Textdebut
 				// and TextFin are overwritten with their "fin" variants for the duration of the
-				// print, and the saved values are put back afterwards. If the print or e-mail
-				// throws, the restore is skipped and the "fin" values stay in place.
+				// print, and the saved values are put back afterwards, even when the print or the
+				// e-mail throws.
 				if ((Bon.GetBonFlag() & (byte)MetierBon.TFlagBon.bonScadeaux) != 0)
 				{
 					boptions.Titre = ContexteMetier.UserParams.GetString("ParamsBonscadeauxTitrefin").Trim();
@@ -447,71 +447,77 @@ namespace Port
 					ContexteMetier.UserParams.SetValue("ParamsBonscadeauxTextdebut", ContexteMetier.UserParams.GetString("ParamsBonscadeauxTextdebutfin").Trim());
 					ContexteMetier.UserParams.SetValue("ParamsBonscadeauxTextFin", ContexteMetier.UserParams.GetString("ParamsBonscadeauxTextFinfin").Trim());
 				}
-				string Titre = "";
-				// An empty configured title falls back to the description of the voucher type.
-				if (boptions.Titre.Trim() == "")
+				try
 				{
-					Titre = EnumDescription.ReturnDescription(Bon.GetBonTypeBon());
-				}
-				else
-				{
-					Titre = boptions.Titre.Trim();
-				}
-				Opts.Set("titre", Titre);
+					string Titre = "";
+					// An empty configured title falls back to the description of the voucher type.
+					if (boptions.Titre.Trim() == "")
+					{
+						Titre = EnumDescription.ReturnDescription(Bon.GetBonTypeBon());
+					}
+					else
+					{
+						Titre = boptions.Titre.Trim();
+					}
+					Opts.Set("titre", Titre);
 
-				Opts.Set("textedebut", boptions.TextDebutTicket);
-				Opts.Set("textefin", boptions.TextFinTicket);
+					Opts.Set("textedebut", boptions.TextDebutTicket);
+					Opts.Set("textefin", boptions.TextFinTicket);
 
-                bool ok = false;
-                if (Email && MetierDebit != null)
-                {
-                    // c'est une vente postemail
-                    if (MetierDebit.IsPostEMail)
+                    bool ok = false;
+                    if (Email && MetierDebit != null)
                     {
-                        try
+                        // c'est une vente postemail
+                        if (MetierDebit.IsPostEMail)
                         {
-                            XRect XPos = new XRect();
-                            XPos.Height = 113;
-                            XPos.Width = 80;
-                            ralrifen_Systeme.IMail.UMessage message = new ralrifen_Systeme.IMail.UMessage();
+                            try
+                            {
+                                XRect XPos = new XRect();
+                                XPos.Height = 113;
+                                XPos.Width = 80;
+                                ralrifen_Systeme.IMail.UMessage message = new ralrifen_Systeme.IMail.UMessage();
 
-                            message.BigBody = ContexteMetier.UserParams.LocalComportement.OptionVente.ParamsMessageTicketPDF;
-                            message.Subject = LoadResources.LoadPack.StringFormat(
-                                "Votre [{2}] de {1} du {0:d}", MetierDebit.MetierJourneeVente.GetEntVteDateVte(),
-                                MetierDebit.MetierJourneeVente.GetNomMagasin(), Titre);
-                            message.AddRecipient(MetierDebit.MetierCarteClient.GetMembreMail1());
-                            message.AddAttachment(RepGestionBase.Utilitaire.IMessage.UMessageAttachment.CreateFromFile(
-                                Report.BuildAndRenderToPDF(ContexteMetier, null, Opts,
-                                        XPos, true, Bon.GetBonNoBon().ToString()),
-                                message.Subject, null, true));
-                            message.Send(ContexteMetier, "{{mag}}");
-                            ok = true;
-                        }
-                        catch (Exception X)
-                        {
-                            ContexteMetier.Logs.Warning("Erreur d'envoie d'e-mail ticket de bon", 
-                                X);
+                                message.BigBody = ContexteMetier.UserParams.LocalComportement.OptionVente.ParamsMessageTicketPDF;
+                                message.Subject = LoadResources.LoadPack.StringFormat(
+                                    "Votre [{2}] de {1} du {0:d}", MetierDebit.MetierJourneeVente.GetEntVteDateVte(),
+                                    MetierDebit.MetierJourneeVente.GetNomMagasin(), Titre);
+                                message.AddRecipient(MetierDebit.MetierCarteClient.GetMembreMail1());
+                                message.AddAttachment(RepGestionBase.Utilitaire.IMessage.UMessageAttachment.CreateFromFile(
+                                    Report.BuildAndRenderToPDF(ContexteMetier, null, Opts,
+                                            XPos, true, Bon.GetBonNoBon().ToString()),
+                                    message.Subject, null, true));
+                                message.Send(ContexteMetier, "{{mag}}");
+                                ok = true;
+                            }
+                            catch (Exception X)
+                            {
+                                ContexteMetier.Logs.Warning("Erreur d'envoie d'e-mail ticket de bon", 
+                                    X);
+                            }
                         }
                     }
-                }
-                if (!ok)
-                {
-                    Report.BuildAndRender(ContexteMetier, null, Opts, null, Bon.GetBonNoBon().ToString())
-                        .Print(PrinterName);
-                }
-                // Only EditionMultiple vouchers count their prints; the count runs after the print
-                // or e-mail attempt, whichever channel was used.
-                if (boptions.Support == TypeParametre.OptionsBon.TSupport.EditionMultiple)
-				{
-					Bon.CompteImpression(ContexteMetier);
+                    if (!ok)
+                    {
+                        Report.BuildAndRender(ContexteMetier, null, Opts, null, Bon.GetBonNoBon().ToString())
+                            .Print(PrinterName);
+                    }
+                    // Only EditionMultiple vouchers count their prints; the count runs after the print
+                    // or e-mail attempt, whichever channel was used.
+                    if (boptions.Support == TypeParametre.OptionsBon.TSupport.EditionMultiple)
+					{
+						Bon.CompteImpression(ContexteMetier);
+					}
 				}
-				// Restores the three values saved before printing; the test matches the one above,
-				// so save, save2 and save3 are always filled here.
-				if ((Bon.GetBonFlag() & (byte)MetierBon.TFlagBon.bonScadeaux) != 0)
+				finally
 				{
-					ContexteMetier.UserParams.SetValue("ParamsBonscadeauxTitre", save);
-					ContexteMetier.UserParams.SetValue("ParamsBonscadeauxTextdebut", save2);
-					ContexteMetier.UserParams.SetValue("ParamsBonscadeauxTextFin", save3);
+					// Restores the three values saved before printing; the test matches the one above,
+					// so save, save2 and save3 are always filled here.
+					if ((Bon.GetBonFlag() & (byte)MetierBon.TFlagBon.bonScadeaux) != 0)
+					{
+						ContexteMetier.UserParams.SetValue("ParamsBonscadeauxTitre", save);
+						ContexteMetier.UserParams.SetValue("ParamsBonscadeauxTextdebut", save2);
+						ContexteMetier.UserParams.SetValue("ParamsBonscadeauxTextFin", save3);
+					}
 				}
 			}
 		}
