@@ -69,10 +69,10 @@ namespace Tests
                 RETURNING no_magasin", nom, NoPays, noSociete);
         }
 
-        public LinkApi Lien() { return new LinkApi(Ctx, PrestaShopWebSiteConfiguration.Load(Ctx, NoSite)); }
+        public LinkApi Lien(ContexteMetier ctx = null) { ctx = ctx ?? Ctx; return new LinkApi(ctx, PrestaShopWebSiteConfiguration.Load(ctx, NoSite)); }
 
-        /// <summary>Une synchronisation qui ne fait qu'importer les changements de la boutique.</summary>
-        public void Importer() { Lien().Sync(Ctx, syncCatalog: false, syncStock: false, syncClient: false); }
+        /// <summary>Une synchronisation qui ne fait qu'importer les changements de la boutique (par le contexte donné, sinon celui du test).</summary>
+        public void Importer(ContexteMetier ctx = null) { ctx = ctx ?? Ctx; Lien(ctx).Sync(ctx, syncCatalog: false, syncStock: false, syncClient: false); }
 
         public string Texte(string sql, params object[] p) { return Convert.ToString(Ctx.SqlScalar(sql, p), CultureInfo.InvariantCulture); }
 

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using Npgsql;
 using RepGestionBase;
-using sydaZo.PrestaShop;
-using sydaZo.PrestaShop.LinkApi;
 using Xunit;
 
 namespace Tests
@@ -98,8 +96,7 @@ namespace Tests
                     using (cn.BeginTransaction())
                     {
                         new NpgsqlCommand("LOCK TABLE familleclient, ligvte IN EXCLUSIVE MODE", cn).ExecuteNonQuery();
-                        var occupe = new ContexteMetier(cs + ";Options=-c lock_timeout=1000");
-                        new LinkApi(occupe, PrestaShopWebSiteConfiguration.Load(occupe, b.NoSite)).Sync(occupe, syncCatalog: false, syncStock: false, syncClient: false);
+                        b.Importer(new ContexteMetier(cs + ";Options=-c lock_timeout=1000"));
                     }
                 }
 
