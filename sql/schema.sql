@@ -1,5 +1,5 @@
 -- Schéma PostgreSQL de la base du magasin : les tables et colonnes que lisent la synchronisation
--- PrestaShop (001), le port imprimante (002) et leurs objets métier.
+-- PrestaShop, le port imprimante et leurs objets métier.
 -- Chaque table reçoit à la fin t_lastmodif (UTC, sans fuseau) tenu à jour à chaque UPDATE.
 
 -- Société, magasins, pays
