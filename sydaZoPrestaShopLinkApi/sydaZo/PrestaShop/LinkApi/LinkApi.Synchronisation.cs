@@ -29,7 +29,7 @@ namespace sydaZo.PrestaShop.LinkApi
 {
     public partial class LinkApi
     {
-        #region Synchronisation des stocks
+        #region Synchronisation
         public class SyncInfo
         {
             public string Elt;
@@ -278,7 +278,7 @@ namespace sydaZo.PrestaShop.LinkApi
                 {
                     // Applique les photos
                     var executeOnStreamArgs = new ExecuteOnStreamArgs() { ctx = ctx, photosManager = new PhotosManager() };
-                    using (var log = ctx.Logs.Do("Préparation"))
+                    using (ctx.Logs.Do("Préparation"))
                     {
                         // Construit le fichier XML
                         var settings = new XmlWriterSettings();
@@ -306,7 +306,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     // Upload de(s) photo(s) si nécessaire
                     if (executeOnStreamArgs.photosManager.NbPhotos > 0)
                     {
-                        using (var log = ctx.Logs.Do("Photos"))
+                        using (ctx.Logs.Do("Photos"))
                         {
                             // Avec l'API, on peut planter si on trasferet trop de photos à la fois
                             Queue<ulong> workToDo = new Queue<ulong>(executeOnStreamArgs.photosManager.Photos);
@@ -322,7 +322,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                 {
                                     // Calcule le diff de photo à envoyer (via etag (autre que md5))
                                     Dictionary<ulong, string> eTags = new Dictionary<ulong, string>();
-                                    using (var log2 = ctx.Logs.Do("Recherche des photos manquantes"))
+                                    using (ctx.Logs.Do("Recherche des photos manquantes"))
                                     {
                                         // Calcul les infos de photos
                                         ctx.SQLReader(string.Format(@"SELECT no_photo, CONCAT(md5, '-', size::varchar) FROM photo WHERE no_photo IN ({0})",
@@ -350,7 +350,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                     }
 
                                     // Envoi ensuite les photos manquantes
-                                    using (var log2 = ctx.Logs.Do("Envoi des photos"))
+                                    using (ctx.Logs.Do("Envoi des photos"))
                                     {
                                         foreach ( var v in eTags)
                                         {
@@ -382,7 +382,7 @@ namespace sydaZo.PrestaShop.LinkApi
                             // Non répétable par paquet
                             try
                             {
-                                var le = SerializableJSON<LinkAPIEnqueueResult>.LoadFromJSON(id);
+                                SerializableJSON<LinkAPIEnqueueResult>.LoadFromJSON(id);
                             } catch
                             {
                                 throw new Exception("Le serveur a retourné une erreur non reconnue : " + id);

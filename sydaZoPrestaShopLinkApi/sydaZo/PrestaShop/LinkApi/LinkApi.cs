@@ -34,12 +34,12 @@ namespace sydaZo.PrestaShop.LinkApi
         #region Import clients & commandes
         public void ImportChanges( ContexteMetier ctx)
         {
-            var importctx = GetSyncInfo( "changes");
-            var since = importctx.LM;
+            var importSyncInfo = GetSyncInfo( "changes");
+            var since = importSyncInfo.LM;
             bool imported = true;
-            using (ctx.Logs.Do("Téléchargement des modifications des clients et commandes depuis le {0}", importctx.LM))
+            using (ctx.Logs.Do("Téléchargement des modifications des clients et commandes depuis le {0}", importSyncInfo.LM))
             {
-                var response = SendToAPI( ctx, $"api_pullchanges&since={importctx.LM}");
+                var response = SendToAPI( ctx, $"api_pullchanges&since={importSyncInfo.LM}");
                 var settings = new XmlReaderSettings();
                 settings.IgnoreComments = true;
                 settings.IgnoreProcessingInstructions = true;
@@ -55,12 +55,12 @@ namespace sydaZo.PrestaShop.LinkApi
                         {
                             var at = reader.GetAttribute( "date");
                             if (at != null)
-                                importctx.LM = at;
+                                importSyncInfo.LM = at;
                             else
-                                importctx.LM = _ServerTime.Value.FormatSQLDateTime();
+                                importSyncInfo.LM = _ServerTime.Value.FormatSQLDateTime();
                         }
                         else
-                            importctx.LM = _ServerTime.Value.FormatSQLDateTime();
+                            importSyncInfo.LM = _ServerTime.Value.FormatSQLDateTime();
                     }
                     while (true)
                     {
@@ -89,7 +89,7 @@ namespace sydaZo.PrestaShop.LinkApi
                 }
                 // Un client ou une commande en échec garde la date : la boutique les renvoie à la synchronisation suivante
                 if (!imported)
-                    importctx.LM = since;
+                    importSyncInfo.LM = since;
                 if ( nb > 0)
                 {
                     SaveSyncInfos( ctx);
@@ -644,13 +644,13 @@ namespace sydaZo.PrestaShop.LinkApi
                 int done = 0;
                 int total = selectedModeles.Count;
 
-                var LaserQuery = "mo.no_modele";
+                var noProduitQuery = "mo.no_modele";
                 if ( Configuration._SpecificConfig._ModeleDefinition != null && Configuration._SpecificConfig._ModeleDefinition.Length > 0)
                 {
-                    LaserQuery = "CONCAT("+LaserQuery+"::VARCHAR";
+                    noProduitQuery = "CONCAT("+noProduitQuery+"::VARCHAR";
                     foreach (var no in Configuration._SpecificConfig._ModeleDefinition)
-                        LaserQuery += ", '-', crit.no_niveau" + no.ToString() + "::VARCHAR";
-                    LaserQuery += ")";
+                        noProduitQuery += ", '-', crit.no_niveau" + no.ToString() + "::VARCHAR";
+                    noProduitQuery += ")";
                 }
 
                 while (selectedModeles.Count > 0)
@@ -737,7 +737,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                             mo.no_modele IN ({1}) AND art.no_magasin = {3}
                                         ORDER BY mo.no_modele, art.no_critmod, lt.ordre", Configuration.NoSite, RepCommon.StringSQL.GenerationIN( chunk), GetSQLPublishedProducts("article.no_article"), Configuration.NoMagasinRef,
                                         (Configuration._SpecificConfig.Options & PrestaShopSyncOptions.NoEANSync) > 0 ? "NULL" : "(SELECT STRING_AGG(TRIM(ic.code), ',') FROM critcode AS icc LEFT JOIN code AS ic ON (ic.no_code = icc.no_code) WHERE icc.no_critmod = art.no_critmod AND icc.no_libtaille = art.no_libtaille AND ic.type = 1)",
-                                        LaserQuery), row =>
+                                        noProduitQuery), row =>
                         {
                             var data = row.DataReader;
                         
@@ -810,7 +810,7 @@ namespace sydaZo.PrestaShop.LinkApi
         }
         #endregion
 
-        #region Import prestashop.json
+        #region marques, saisons, collections et catégories
         private void PrepareManufacturer(ExecuteOnStreamArgs args, HashSet<string> includeList = null)
         {
             using (args.ctx.Logs.Do("Préparation des informations des marques"))
@@ -1537,14 +1537,14 @@ namespace sydaZo.PrestaShop.LinkApi
                 } else
                     modelesToDo = new HashSet<string>(modeles);
 
-                // Calcul du laser
-                var LaserQuery = "c.no_modele";
+                // Calcul du numéro de produit
+                var noProduitQuery = "c.no_modele";
                 if (Configuration._SpecificConfig._ModeleDefinition != null && Configuration._SpecificConfig._ModeleDefinition.Length > 0)
                 {
-                    LaserQuery = "CONCAT(" + LaserQuery + "::VARCHAR";
+                    noProduitQuery = "CONCAT(" + noProduitQuery + "::VARCHAR";
                     foreach (var no in Configuration._SpecificConfig._ModeleDefinition)
-                        LaserQuery += ", '-', c.no_niveau" + no.ToString() + "::VARCHAR";
-                    LaserQuery += ")";
+                        noProduitQuery += ", '-', c.no_niveau" + no.ToString() + "::VARCHAR";
+                    noProduitQuery += ")";
                 }
 
                 Queue<string> selectedModeles = new Queue<string>( modelesToDo);
@@ -1589,7 +1589,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                 Configuration.NoMagasinRef,
                                                 GetSQLPublishedProducts("article.no_article"),
                                                 (Configuration._SpecificConfig.Options & PrestaShopSyncOptions.NoEANSync) > 0 ? "NULL" : "(SELECT STRING_AGG(TRIM(ic.code), ',') FROM critcode AS icc LEFT JOIN code AS ic ON (ic.no_code = icc.no_code) WHERE icc.no_critmod = art.no_critmod AND icc.no_libtaille = art.no_libtaille AND ic.type = 1)",
-                                                LaserQuery), row =>
+                                                noProduitQuery), row =>
                                                     {
                                                         var data = row.DataReader;
                                                         var no = data.GetString("no");
