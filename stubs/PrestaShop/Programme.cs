@@ -218,32 +218,32 @@ namespace PrestaShopStub
             long debut = string.IsNullOrEmpty(Param(q, "startAt")) ? 0 : long.Parse(Param(q, "startAt"), CultureInfo.InvariantCulture);
 
             if (Param(q, "partial") == "1")
-            {   // b. one chunk of a partial upload
+            {   // one chunk of a partial upload
                 if (string.IsNullOrEmpty(id))
                 {
                     if (debut != 0)
-                        return Erreur3("first part must start at 0, not " + debut);
+                        return ErreurPartie("first part must start at 0, not " + debut);
                     id = NouvelId();
                     File.WriteAllBytes(CheminPart(id, ".part"), new byte[0]);
                     File.WriteAllText(CheminPart(id, ".type"), req.ContentType ?? "");
                 }
                 if (!EstIdValide(id) || !File.Exists(CheminPart(id, ".part")))
-                    return Erreur3("unknown partial job " + id);
+                    return ErreurPartie("unknown partial job " + id);
                 long longueur = new FileInfo(CheminPart(id, ".part")).Length;
                 if (debut != longueur)
-                    return Erreur3("startAt " + debut + " does not match part length " + longueur);
+                    return ErreurPartie("startAt " + debut + " does not match part length " + longueur);
                 using (var fs = new FileStream(CheminPart(id, ".part"), FileMode.Append))
                     fs.Write(corps, 0, corps.Length);
                 return Json(new JObject { ["id"] = id, ["len"] = longueur + corps.Length });
             }
 
             if (!string.IsNullOrEmpty(id))
-            {   // c. end of parts: reassemble
+            {   // end of parts: reassemble
                 if (!EstIdValide(id) || !File.Exists(CheminPart(id, ".part")))
-                    return Erreur3("unknown partial job " + id);
+                    return ErreurPartie("unknown partial job " + id);
                 byte[] tout = File.ReadAllBytes(CheminPart(id, ".part"));
                 if (debut != tout.Length)
-                    return Erreur3("total " + debut + " does not match part length " + tout.Length);
+                    return ErreurPartie("total " + debut + " does not match part length " + tout.Length);
                 string type = File.ReadAllText(CheminPart(id, ".type"));
                 File.WriteAllBytes(Path.Combine(Dossier("imports"), id + ".xml"), Decompresser(tout, type));
                 File.Delete(CheminPart(id, ".part"));
@@ -251,13 +251,13 @@ namespace PrestaShopStub
                 return Json(new JObject { ["id"] = id, ["len"] = tout.Length });
             }
 
-            // a. whole document in one request
+            // whole document in one request
             id = NouvelId();
             File.WriteAllBytes(Path.Combine(Dossier("imports"), id + ".xml"), Decompresser(corps, req.ContentType));
             return Json(new JObject { ["id"] = id, ["len"] = corps.Length });
         }
 
-        private static string Erreur3(string message) => Json(new JObject { ["error"] = 3, ["msg"] = message });
+        private static string ErreurPartie(string message) => Json(new JObject { ["error"] = 3, ["msg"] = message });
 
         // ---------------------------------------------------------------- helpers
 
